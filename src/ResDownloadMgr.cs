@@ -282,7 +282,7 @@ namespace GameClient
 
         private void OnGetFileListFail(string msg)
         {
-            Debug.LogFormat("Get ResVersion Fail : {0}", msg);
+            Debug.LogFormat("Get FileList Fail : {0}", msg);
             _getFileListRetryCount++;
 
             if (_getFileListRetryCount < MaxRetryCount)
