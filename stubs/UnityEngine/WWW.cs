@@ -19,7 +19,6 @@ namespace UnityEngine
             Task.Run(() => Get(url));
         }
 
-        public bool isDone { get { return _isDone; } }
         public string error { get; private set; }
         public byte[] bytes { get; private set; }
         public int bytesDownloaded { get { return _bytesDownloaded; } }
