@@ -39,10 +39,7 @@ namespace GameClient
             ResDownloadMgr mgr = Singleton<ResDownloadMgr>.Instance;
 
             mgr.StartGetVersion();
-            while (!mgr.IsGetVersionFinish)
-            {
-                yield return null;
-            }
+            yield return WaitUntil(() => mgr.IsGetVersionFinish);
 
             if (!mgr.IsGetVersionSuccess)
             {
@@ -51,10 +48,7 @@ namespace GameClient
             }
 
             mgr.StartGetFileList();
-            while (!mgr.IsGetFileListFinish)
-            {
-                yield return null;
-            }
+            yield return WaitUntil(() => mgr.IsGetFileListFinish);
 
             if (!mgr.IsGetFileListSuccess)
             {
@@ -63,22 +57,24 @@ namespace GameClient
             }
 
             mgr.StartCompareFileList();
-            while (!mgr.IsCompareFileListFinish)
-            {
-                yield return null;
-            }
+            yield return WaitUntil(() => mgr.IsCompareFileListFinish);
 
             if (mgr.HasNewFileNeedDownload)
             {
                 mgr.StartDownload(0);
-                while (mgr.DownloadCurNum < mgr.DownloadTotalNum)
-                {
-                    yield return null;
-                }
+                yield return WaitUntil(() => mgr.DownloadCurNum >= mgr.DownloadTotalNum);
             }
 
             mgr.SetCurVersion(mgr.NewVersion);
             Debug.LogFormat("GameMain: Resource Version {0}", mgr.NewVersion);
+        }
+
+        private static IEnumerator WaitUntil(System.Func<bool> done)
+        {
+            while (!done())
+            {
+                yield return null;
+            }
         }
     }
 }
