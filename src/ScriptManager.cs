@@ -122,10 +122,10 @@ namespace GameClient
                     reqId = _preloadReqId;
                     _preloadReqId = -1;
                 }
-                else if (preloadReq.IsCancel && !preloadReq.IsSuccess)
+                else
                 {
-                    // A cancelled preload cannot be reused, so it is released and the asset is
-                    // requested again.
+                    // A cancelled or failed preload cannot be reused, so it is released and the
+                    // asset is requested again.
                     Singleton<AssetManager>.Instance.Unload(_preloadReqId);
                     _preloadReqId = -1;
                     reqId = Singleton<AssetManager>.Instance.LoadAssetAsync(_scriptBundleName, _scriptAssetName);

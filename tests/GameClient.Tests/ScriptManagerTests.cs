@@ -56,6 +56,15 @@ public class ScriptManagerTests
         Game.RunFrames(2);
         scripts.StartLoadScript();
         Assert.True(scripts.IsLoadFinish());
+
+        // A preload that failed is requested again, and a load that fails is reported.
+        Game.Setup(false);
+        scripts = ScriptManager.GetInstance();
+        scripts.Init();
+        scripts.PreloadScriptAsset();
+        Game.RunFrames(2);
+        Assert.Contains("Load Script From Bundle Error!", Game.Capture(() => { scripts.StartLoadScript(); Game.RunFrames(2); }));
+        Assert.False(scripts.IsLoadFinish());
     }
 
     [Fact]
