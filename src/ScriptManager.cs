@@ -183,8 +183,7 @@ namespace GameClient
         {
             // main.lua must return a table. Its Update field is cached, and CallFunction looks up
             // names in that table.
-            string mainStr = "return require(\"main\")";
-            _luaGameObject = _luaServer.luaState.doString(mainStr) as LuaTable;
+            _luaGameObject = _luaServer.luaState.doString("return require(\"main\")") as LuaTable;
 
             if (_luaGameObject != null)
             {
