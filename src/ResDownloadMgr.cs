@@ -195,7 +195,7 @@ namespace GameClient
 #elif UNITY_IPHONE
             versionUrl += "ios/version";
 #endif
-            versionUrl = string.Format("{0}?n={1}", versionUrl, (DateTime.Now - new DateTime(1970, 1, 1, 0, 0, 0)).TotalMilliseconds);
+            versionUrl = string.Format("{0}?n={1}", versionUrl, (DateTime.Now - DateTime.UnixEpoch).TotalMilliseconds);
 
             Debug.LogFormat("Version Url: {0}", versionUrl);
 
